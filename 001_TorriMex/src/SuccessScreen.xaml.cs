@@ -12,14 +12,15 @@ namespace TorriMex
         public event EventHandler BtnClosedPressed;
         public void UserFirstName(string firstName)
         {
+            labelWithName.Text = firstName;
         }
 
         public SuccessScreen(AppType appType)
         {
             InitializeComponent();
 
-            // Any app type other than VelrirexPlatform is shown with the War Room text and button.
-            if (appType == AppType.VelrirexPlatform)
+            // Any app type other than VELRIREX is shown with the War Room text and button.
+            if (appType == AppType.VELRIREX)
             {
                 labelWithAppName.Text = "VelriRex Platform";
                 labelPossibilities.Text = "With the VelriRex Platform you can...";

@@ -26,6 +26,7 @@ namespace TorriMex
             ERROR                   = -1,
             PASSWORD                = 0,
             OTP                     = 1,
+            SIGNUP                  = 2,
             UNKNOWN_NEXT_STEP       = -2
         };
 
@@ -698,7 +699,7 @@ namespace TorriMex
         /// An empty level leaves the parameter off so the service uses its own default. Failures
         /// are swallowed, so logging never interrupts the caller.
         /// </summary>
-        public static void LogMessage(string message, string tag, string level )
+        public static void LogMessage(string message, string tag, string level = "")
         {
             string requestStr = "";
             if (level == "")
