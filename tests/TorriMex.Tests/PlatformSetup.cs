@@ -44,6 +44,16 @@ namespace TorriMex.Tests
             File.WriteAllText(Path.Combine(UserProfile, ".velrirex", "HKCU_registry.ini"), text);
         }
 
+        /// <summary>
+        /// The ini of headless setups, at the path VelriRexCmd builds.
+        /// </summary>
+        protected void WriteMachineIni(string text)
+        {
+            string machineIni = ProgramFiles + "\\VelriRex\\VelriRex Platform\\.velrirex\\HKCU_registry.ini";
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(machineIni)));
+            File.WriteAllText(machineIni, text);
+        }
+
         public virtual void Dispose()
         {
             Registry.LocalMachine.DeleteSubKeyTree(PlatformKey, false);

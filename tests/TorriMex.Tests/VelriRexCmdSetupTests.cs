@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Xunit;
 
 namespace TorriMex.Tests
@@ -30,9 +28,7 @@ namespace TorriMex.Tests
         public void HeadlessSetupsReadTheIniUnderProgramFiles(string name, string value)
         {
             WriteUserIni("WebToken=user\n");
-            string machineIni = ProgramFiles + "\\VelriRex\\VelriRex Platform\\.velrirex\\HKCU_registry.ini";
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(machineIni)));
-            File.WriteAllText(machineIni, "WebToken=machine\n");
+            WriteMachineIni("WebToken=machine\n");
 
             Assert.Equal("user", VelriRexCmd.GetAuthToken());
             SetRegistry(name, value);

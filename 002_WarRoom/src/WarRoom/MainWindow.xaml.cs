@@ -46,7 +46,7 @@ namespace WarRoom
 
         private void MainWindow_Activated(object sender, EventArgs e)
         {
-            if (VelriRexCmd.GetDeploymentType() == DeploymentType.VX1 && autoUpdateManager != null)
+            if (VelriRexCmd.GetDeploymentType() == DeploymentType.VelriRexOne && autoUpdateManager != null)
             {
                 AutoUpdateManager.CheckForUpdates();
             }
@@ -246,11 +246,11 @@ namespace WarRoom
             // running as a VX1 (clickonce) app.
             // AutoUpdate will be disabled if the app was launched from the startup menu or is running in debug mode.
             // Clickonce check for updates() will fail gracefully if those conditions apply.
-            if (autoUpdateManager == null && VelriRexCmd.GetDeploymentType() == DeploymentType.VX1)
+            if (autoUpdateManager == null && VelriRexCmd.GetDeploymentType() == DeploymentType.VelriRexOne)
             {
                 // autoUpdateManager is static, so only one manager is created even if more windows
                 // load.
-                autoUpdateManager = new AutoUpdateManager(Dispatcher, AppType.WAR_ROOM);
+                autoUpdateManager = new AutoUpdateManager(Dispatcher, AppType.WARROOM);
                 AutoUpdateManager.autoUpdateResponders.Add(this);
                 ShowUpdateStatus(AutoUpdateManager.CurrentUpdateStatus);
             }
@@ -310,13 +310,13 @@ namespace WarRoom
 
             switch (status)
             {
-                case UpdateStatus.UNKNOWN:
-                case UpdateStatus.UP_TO_DATE:
-                case UpdateStatus.NETWORK_ERROR:
-                case UpdateStatus.CHECK_ERROR:
-                case UpdateStatus.DISABLED:
+                case UpdateStatus.PendingDownload:
+                case UpdateStatus.NoUpdate:
+                case UpdateStatus.TryAgain:
+                case UpdateStatus.Error:
+                case UpdateStatus.Checking:
                     break;
-                case UpdateStatus.UPDATE_AVAILABLE:
+                case UpdateStatus.ReadyToUpdate:
                     ((App)App.Current).ShowUpdateAvailable();
                     break;
             }
@@ -499,7 +499,7 @@ namespace WarRoom
                 if (webMsg == "start_activation")
                 {
                     Uri activationUri = new Uri("https://app.examplecorp.example/1.12/activate");
-                    if (VelriRexCmd.GetDeploymentType() == DeploymentType.MATRIX)
+                    if (VelriRexCmd.GetDeploymentType() == DeploymentType.MatrixServer)
                     {
                         activationUri = new Uri("https://app.examplecorp.example/1.12/activate?app=matrix");
                     }
@@ -522,13 +522,13 @@ namespace WarRoom
 
                     switch (VelriRexCmd.GetDeploymentType())
                     {
-                        case DeploymentType.UNKNOWN:
+                        case DeploymentType.Unknown:
                             throw new NotImplementedException("Unknown deployment type");
-                        case DeploymentType.VX1:
+                        case DeploymentType.VelriRexOne:
                             ((App)App.Current).KillAllVX1();
                             break;
-                        case DeploymentType.MSI:
-                        case DeploymentType.MATRIX:
+                        case DeploymentType.WarRoom:
+                        case DeploymentType.MatrixServer:
                             ((App)App.Current).KillAllVX1();
                             ((App)App.Current).OpenDashboard();
                             Application.Current.Shutdown();

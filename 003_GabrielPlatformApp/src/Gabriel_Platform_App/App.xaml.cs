@@ -437,7 +437,7 @@ namespace Gabriel_Platform_App
             DeploymentType type = VelriRexCmd.GetDeploymentType();
             // The tray icon is created only for these two deployment types; for others,
             // _notifyIcon stays null.
-            if (type == DeploymentType.DesktopRunning || type == DeploymentType.MatrixRunning)
+            if (type == DeploymentType.VelriRexOne || type == DeploymentType.MatrixServer)
             {
                 if (_notifyIcon == null)
                 {
@@ -445,7 +445,7 @@ namespace Gabriel_Platform_App
                     _notifyIcon = new NotifyIcon(_components);
                     _notifyIcon.MouseClick += (object s, System.Windows.Forms.MouseEventArgs args) => handleMouseEvent(s, args);
 
-                    if (type == DeploymentType.MatrixRunning)
+                    if (type == DeploymentType.MatrixServer)
                     {
                         _notifyIcon.Icon = Gabriel_Platform_App.Properties.Resources.matrix_icon;
                         _notifyIcon.Text = Gabriel_Platform_App.Properties.Resources.MatrixServerAppName;
@@ -599,7 +599,7 @@ namespace Gabriel_Platform_App
         private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
             DeploymentType type = VelriRexCmd.GetDeploymentType();
-            if (type == DeploymentType.DesktopRunning || type == DeploymentType.MatrixRunning)
+            if (type == DeploymentType.VelriRexOne || type == DeploymentType.MatrixServer)
             {
                 if (!_isExit)
                 {
@@ -626,7 +626,7 @@ namespace Gabriel_Platform_App
         public void ShowUpdateAvailable()
         {
             DeploymentType type = VelriRexCmd.GetDeploymentType();
-            if (type == DeploymentType.DesktopRunning || type == DeploymentType.MatrixRunning)
+            if (type == DeploymentType.VelriRexOne || type == DeploymentType.MatrixServer)
             {
                 // If the deployment type allows no icon, CreateNotifyIcon leaves _notifyIcon null,
                 // and the next lines would dereference it.

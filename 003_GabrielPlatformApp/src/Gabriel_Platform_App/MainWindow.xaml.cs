@@ -31,7 +31,7 @@ namespace Gabriel_Platform_App
         public MainWindow()
         {
             InitializeComponent();
-            if (VelriRexCmd.GetDeploymentType() == DeploymentType.Matrix)
+            if (VelriRexCmd.GetDeploymentType() == DeploymentType.MatrixServer)
             {
                 Title = Properties.Resources.MatrixServerAppName;
                 System.Drawing.Icon matrixIcon = Properties.Resources.matrix_icon;
@@ -44,7 +44,7 @@ namespace Gabriel_Platform_App
 
         private void MainWindow_Activated(object sender, EventArgs e)
         {
-            if (VelriRexCmd.GetDeploymentType() == DeploymentType.Consumer && autoUpdateManager != null)
+            if (VelriRexCmd.GetDeploymentType() == DeploymentType.VelriRexOne && autoUpdateManager != null)
             {
                 AutoUpdateManager.CheckForUpdates();
             }
@@ -178,9 +178,9 @@ namespace Gabriel_Platform_App
             // registers itself as a responder.
             if (autoUpdateManager == null)
             {
-                if (deploymentType == DeploymentType.Consumer || deploymentType == DeploymentType.Matrix)
+                if (deploymentType == DeploymentType.VelriRexOne || deploymentType == DeploymentType.MatrixServer)
                 {
-                    autoUpdateManager = new AutoUpdateManager(this.Dispatcher, AppType.Vx1);
+                    autoUpdateManager = new AutoUpdateManager(this.Dispatcher, AppType.VELRIREX);
                     AutoUpdateManager.autoUpdateResponders.Add(this);
                     ShowUpdateStatus(AutoUpdateManager.CurrentUpdateStatus);
                 }
@@ -379,7 +379,7 @@ namespace Gabriel_Platform_App
 
                 if (command == "start_activation")
                 {
-                    if (VelriRexCmd.GetDeploymentType() == DeploymentType.Matrix)
+                    if (VelriRexCmd.GetDeploymentType() == DeploymentType.MatrixServer)
                     {
                         webView.CoreWebView2.Navigate("https://app.platform.example/1.12/activate?app=matrix");
                     }
@@ -407,13 +407,13 @@ namespace Gabriel_Platform_App
                     {
                         case DeploymentType.Unknown:
                             throw new InvalidOperationException("Unknown deployment type");
-                        case DeploymentType.Enterprise:
+                        case DeploymentType.WarRoom:
                             ((App)Application.Current).KillAllWarRoom();
                             OpenWarRoom();
                             Application.Current.Shutdown();
                             break;
-                        case DeploymentType.Consumer:
-                        case DeploymentType.Matrix:
+                        case DeploymentType.VelriRexOne:
+                        case DeploymentType.MatrixServer:
                             ((App)Application.Current).KillAllWarRoom();
                             break;
                         default:
@@ -603,7 +603,7 @@ namespace Gabriel_Platform_App
 
         public void ShowUpdateStatus(UpdateStatus status)
         {
-            if (status == UpdateStatus.UpdateAvailable)
+            if (status == UpdateStatus.ReadyToUpdate)
             {
                 ((App)Application.Current).ShowUpdateAvailable();
             }

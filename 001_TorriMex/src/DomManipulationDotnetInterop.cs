@@ -1,9 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
-using TorriMex;
 
-
-namespace Gabriel_Platform_App
+namespace TorriMex
 {
     /// <summary>
     /// Exposed to page script through COM dispatch, so member names and return formats form a
@@ -44,7 +42,7 @@ namespace Gabriel_Platform_App
             string token = VelriRexCmd.GetAuthToken();
             string port = VelriRexCmd.GetWebPort();
             string deployType = "vx1";
-            if (VelriRexCmd.GetDeploymentType() == DeploymentType.MatrixRunning)
+            if (VelriRexCmd.GetDeploymentType() == DeploymentType.MatrixServer)
             { deployType = "matrix"; }
             // The values are joined with no escaping, so a comma inside the token or port would
             // break the page's split into three fields.
