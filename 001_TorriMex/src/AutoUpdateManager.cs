@@ -40,14 +40,22 @@ namespace TorriMex
                     CurrentUpdateStatus = status;
                     // A copy, as a responder may remove itself while it is called.
                     foreach (var responder in autoUpdateResponders.ToList())
-                        manager.dispatcher.Invoke(() => responder.ShowUpdateStatus(status));
+                        OnDispatcher(() => responder.ShowUpdateStatus(status));
                 }
             }
             catch (Exception e)
             {
                 foreach (var responder in autoUpdateResponders.ToList())
-                    manager.dispatcher.Invoke(() => responder.ShowError(e));
+                    OnDispatcher(() => responder.ShowError(e));
             }
+        }
+
+        private static void OnDispatcher(Action action)
+        {
+            if (manager.dispatcher.CheckAccess())
+                action();
+            else
+                manager.dispatcher.Invoke(DispatcherPriority.Normal, action);
         }
     }
 }
