@@ -77,6 +77,8 @@ namespace TorriMex.Tests
                     if (line != null)
                         return line;
                 }
+                if (service.HasExited)
+                    break;
                 Thread.Sleep(100);
             }
             throw new TimeoutException("The platform stand-in did not write: " + start);
