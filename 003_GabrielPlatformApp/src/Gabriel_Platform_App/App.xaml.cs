@@ -545,7 +545,7 @@ namespace Gabriel_Platform_App
             }
             catch (Exception vx1MutexException)
             {
-                VelriRexCmd.LogMessage(String.Format("Exception trying to release system mutex {0}", 0), vx1MutexException.Message, "vx1App");
+                VelriRexCmd.LogMessage(String.Format("Exception trying to release system mutex {0}", vx1MutexException.Message), "vx1App");
             }
 
             // Must be set before MainWindow.Close so that MainWindow_Closing shuts the app down
