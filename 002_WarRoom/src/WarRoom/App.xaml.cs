@@ -81,6 +81,7 @@ namespace WarRoom
         public void ShowUpdateAvailable()
         {
             _notifyIcon.Icon = WarRoom.Properties.Resources.war_room_updates;
+            CreateContextMenu();
             _notifyIcon.ContextMenuStrip.Items.Insert(0, new ToolStripMenuItem(WarRoom.Properties.Resources.InstallUpdates, null, (object s, EventArgs e) => InstallUpdates(0)));
             _notifyIcon.ShowBalloonTip(5000, WarRoom.Properties.Resources.UpdateAvailable, WarRoom.Properties.Resources.ClickHereToInstallUpdate, ToolTipIcon.Info);
         }
