@@ -60,7 +60,7 @@ app.MapGet("/velrirex", (HttpRequest request) =>
 object Handle(string m, Func<string, string> q)
 {
     var reply = new Dictionary<string, object> { ["m"] = m };
-    User user = state.users.FirstOrDefault(u => string.Equals(u.email, q("username"), StringComparison.OrdinalIgnoreCase));
+    User user = FindUser(q("username"));
     switch (m)
     {
         case "USERLOOKUP":
@@ -111,7 +111,7 @@ object Handle(string m, Func<string, string> q)
             break;
 
         case "ACTIVATENAME":
-            User named = state.users.FirstOrDefault(u => string.Equals(u.email, q("userName"), StringComparison.OrdinalIgnoreCase));
+            User named = FindUser(q("userName"));
             if (named == null || !named.signedUp || named.password != q("pass") || (q("identity") != named.Identity && q("identity") != DeviceIdentity(named)))
                 return Error(reply, "ERROR - Username or password error.");
             Activate(named);
@@ -135,7 +135,7 @@ object Handle(string m, Func<string, string> q)
             if (q("action") != "DELETE")
                 return Error(reply, "Unknown device action " + q("action"));
             string deleted = activeIdentities.FirstOrDefault(d => d.StartsWith(q("name") + ".") && (d == q("account") || d.Substring(d.IndexOf('.') + 1) == q("account")));
-            if (deleted == null || q("name") != device)
+            if (deleted == null)
                 return Error(reply, "Unknown device " + q("name"));
             activeIdentities.Remove(deleted);
             break;
@@ -215,6 +215,8 @@ static object Error(Dictionary<string, object> reply, string error)
     reply["error"] = error;
     return reply;
 }
+
+User FindUser(string email) => state.users.FirstOrDefault(u => string.Equals(u.email, email, StringComparison.OrdinalIgnoreCase));
 
 string DeviceIdentity(User user) => device + "." + user.Identity;
 
