@@ -33,7 +33,7 @@ namespace WarRoom
         internal Uri ReloadUri;
         internal int NumReloadsElapsed;
         // current version of the webview2 runtime
-        string browserExecutableFolder_3912 = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%\ExampleCorp\ExampleCorp Platform\WebView2Runtime\Microsoft.WebView2.FixedVersionRuntime.147.0.3912.72.x64");
+        string browserExecutableFolder_3912 = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%\VelriRex\VelriRex Platform\WebView2Runtime\Microsoft.WebView2.FixedVersionRuntime.147.0.3912.72.x64");
 
         public MainWindow()
         {
@@ -335,7 +335,7 @@ namespace WarRoom
                 // also missing, the error is logged and navigation still goes ahead.
                 if (!File.Exists(webFile))
                 {
-                    webFile = @"C:\Program Files\ExampleCorp\ExampleCorp Platform\gui\start.html";
+                    webFile = @"C:\Program Files\VelriRex\VelriRex Platform\gui\start.html";
 
                     if (!File.Exists(webFile))
                     {
