@@ -134,7 +134,7 @@ object Handle(string m, Func<string, string> q)
         case "DEVICEACTION":
             if (q("action") != "DELETE")
                 return Error(reply, "Unknown device action " + q("action"));
-            string deleted = activeIdentities.FirstOrDefault(d => d.StartsWith(q("name") + ".") && (d == q("account") || d.Substring(d.IndexOf('.') + 1) == q("account")));
+            string deleted = activeIdentities.FirstOrDefault(d => d.StartsWith(q("name") + ".") && (d == q("account") || IdentityOf(d) == q("account")));
             if (deleted == null)
                 return Error(reply, "Unknown device " + q("name"));
             activeIdentities.Remove(deleted);
@@ -155,7 +155,7 @@ object Handle(string m, Func<string, string> q)
         case "GETDEVICESTATUS":
             if (state.connections.Count == 0)
                 return new Dictionary<string, object> { ["m"] = "WEBREPLYMSG", ["error"] = "No active VPNS" };
-            string connectedAs = activeIdentities[0].Substring(activeIdentities[0].IndexOf('.') + 1);
+            string connectedAs = IdentityOf(activeIdentities[0]);
             return state.connections.Select(c => new Dictionary<string, object>
             {
                 ["name"] = c.name, ["connectedAs"] = connectedAs, ["connection"] = c.connection, ["uptime"] = c.uptime,
@@ -219,6 +219,8 @@ static object Error(Dictionary<string, object> reply, string error)
 User FindUser(string email) => state.users.FirstOrDefault(u => string.Equals(u.email, email, StringComparison.OrdinalIgnoreCase));
 
 string DeviceIdentity(User user) => device + "." + user.Identity;
+
+static string IdentityOf(string deviceIdentity) => deviceIdentity.Substring(deviceIdentity.IndexOf('.') + 1);
 
 List<Dictionary<string, object>> Activate(User user)
 {
