@@ -17,6 +17,7 @@ namespace TorriMex
     {
         private string _gabrielAccountName;
         private List<string> _gabrielAccounts;
+        private System.Windows.Forms.ContextMenuStrip signOutMenu;   // the last sign out menu, disposed when the next is made
 
         /// <summary>
         /// The value must not be null: the setter joins it straight away and shows the result in
@@ -68,7 +69,10 @@ namespace TorriMex
             // list, no menu appears.
             if (gabrielAccounts.Count > 0)
             {
+                if (signOutMenu != null)
+                    signOutMenu.Dispose();
                 System.Windows.Forms.ContextMenuStrip cms = new System.Windows.Forms.ContextMenuStrip();
+                signOutMenu = cms;
                 cms.ShowImageMargin = false;
 
                 foreach(string account in gabrielAccounts)

@@ -18,7 +18,7 @@ namespace TorriMex
     
         /// <summary>
         /// Loads the groups in the constructor. ReportError cannot have subscribers yet, so a load
-        /// failure is dropped and groupLogging stays null.
+        /// failure is reported once the screen is loaded, and groupLogging stays null.
         /// </summary>
         public GroupLoggingScreen()
         {
@@ -30,12 +30,15 @@ namespace TorriMex
             }
             catch (Exception ex)
             {
-                if (ReportError != null)
+                Loaded += (sender, e) =>
                 {
-                    ErrorEventArgs ee = new ErrorEventArgs();
-                    ee.exception = ex;
-                    ReportError(this, ee);
-                }
+                    if (ReportError != null)
+                    {
+                        ErrorEventArgs ee = new ErrorEventArgs();
+                        ee.exception = ex;
+                        ReportError(this, ee);
+                    }
+                };
             }
         }
         /// <summary>

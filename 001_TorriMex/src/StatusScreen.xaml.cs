@@ -91,6 +91,7 @@ namespace TorriMex
                     txtBlockUpdatesReady.Text = String.Format("Updates ready to be installed!");
                     txtBlockUpdatesReady.Visibility = Visibility.Visible;
                     btnInstallUpdates.Visibility = Visibility.Visible;
+                    btnInstallUpdates.IsEnabled = true;
                     break;
 
                 case UpdateStatus.PendingDownload:
@@ -146,10 +147,9 @@ namespace TorriMex
                 txtBlockAppName.Text = appName;
                 var systemVersion = VelriRexCmd.GetSystemStatus();
                 // Only the first two space-separated words of the version are shown, e.g. "1.2.3
-                // build 45 x64" becomes "1.2.3 build". A version with fewer than two words makes
-                // string.Join throw, and the outer catch reports it.
+                // build 45 x64" becomes "1.2.3 build". A one-word version is shown whole.
                 var versionArr = systemVersion.version.Split(' ');
-                var versionStr = string.Join(" ", versionArr, 0, 2);
+                var versionStr = string.Join(" ", versionArr, 0, Math.Min(2, versionArr.Length));
                 txtBlockVersion.Text = versionStr;
                 // Any status other than exactly "GREEN" counts as offline.
                 if (systemVersion.status == "GREEN")
@@ -279,10 +279,18 @@ namespace TorriMex
         private void btnInstallUpdates_Click(object sender, RoutedEventArgs e)
         {
             // The button is disabled first so a second click cannot start another install; it is
-            // not re-enabled here.
+            // enabled again when the install fails or an update is next ready.
             btnInstallUpdates.IsEnabled = false;
             txtBlockUpdatesReady.Text = "Installing Updates....";
-            VelriRexCmd.InstallUpdates();
+            try
+            {
+                VelriRexCmd.InstallUpdates();
+            }
+            catch (Exception ex)
+            {
+                btnInstallUpdates.IsEnabled = true;
+                ShowError(ex);
+            }
         }
 
         private void btnDeveloperOptions_Click(object sender, RoutedEventArgs e)

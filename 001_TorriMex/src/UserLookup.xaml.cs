@@ -59,7 +59,7 @@ namespace TorriMex
             {
                 // Clearing the background removes the initial look as soon as any text is entered.
                 emailTextBox.Background = null;
-                Regex emailRegex = new Regex(@"^[\w\.\+]+@([\w-]+\.)+[\w-]{2,4}$");
+                Regex emailRegex = new Regex(@"^[\w\.\+-]+@([\w-]+\.)+[\w-]{2,}$");
                 btnNext.IsEnabled = emailRegex.IsMatch(emailTextBox.Text);
             }
         }

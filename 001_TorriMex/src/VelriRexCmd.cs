@@ -142,7 +142,7 @@ namespace TorriMex
                 // The 64-bit view is opened explicitly so a 32-bit process still reads the
                 // platform key and not the WOW6432Node copy.
                 RegistryKey keyLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                keyLM = keyLM.OpenSubKey("SOFTWARE\\VelriRex\\VelriRex Platform");
+                using (keyLM = keyLM.OpenSubKey("SOFTWARE\\VelriRex\\VelriRex Platform"))
                 if(keyLM != null)
                 {
                     string config = (string)keyLM.GetValue("Configuration", "");
@@ -508,9 +508,9 @@ namespace TorriMex
         {
             String requestStr = "";
             String responseStr = "";
-            // Values are put into the query string without URL encoding. A '&' or '=' in the
-            // password or user name would split it into more parameters.
-            requestStr = String.Format("m=ACTIVATENAME&userName={0}&identity={1}&pass={2}", userName, identity, password);
+            // The user name and password are URL encoded, so a '&' or '=' in them stays in its own
+            // parameter.
+            requestStr = String.Format("m=ACTIVATENAME&userName={0}&identity={1}&pass={2}", Uri.EscapeDataString(userName), identity, Uri.EscapeDataString(password));
             responseStr = makeRequest(requestStr);
             Dictionary<string, JsonElement> responseDictionary = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(responseStr);
             string error = responseDictionary["error"].ToString();
@@ -529,7 +529,7 @@ namespace TorriMex
             NextStepType nextValue = NextStepType.ERROR;
             String requestStr = "";
             String responseStr = "";
-            requestStr = String.Format("m=USERLOOKUP&username={0}", emailAddress);
+            requestStr = String.Format("m=USERLOOKUP&username={0}", Uri.EscapeDataString(emailAddress));
             responseStr = makeRequest(requestStr);
             Dictionary<string, JsonElement> responseDictionary = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(responseStr);
             if (responseDictionary.ContainsKey("next"))
@@ -547,7 +547,7 @@ namespace TorriMex
             Dictionary<string, string> identities = new Dictionary<string, string>();
             String requestStr = "";
             String responseStr = "";
-            requestStr = String.Format("m=REQUESTIDENTITIES&username={0}&password={1}&deviceType={2}", emailAddress, password, deviceType);
+            requestStr = String.Format("m=REQUESTIDENTITIES&username={0}&password={1}&deviceType={2}", Uri.EscapeDataString(emailAddress), Uri.EscapeDataString(password), deviceType);
             responseStr = makeRequest(requestStr);
             Dictionary<string, JsonElement> responseDictionary = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(responseStr);
             
@@ -575,7 +575,7 @@ namespace TorriMex
             Dictionary<string, string> identities = new Dictionary<string, string>();
             String requestStr = "";
             String responseStr = "";
-            requestStr = String.Format("m=REQUESTIDENTITIES&username={0}&otp={1}&deviceType={2}", emailAddress, otp, deviceType);
+            requestStr = String.Format("m=REQUESTIDENTITIES&username={0}&otp={1}&deviceType={2}", Uri.EscapeDataString(emailAddress), otp, deviceType);
             responseStr = makeRequest(requestStr);
             Dictionary<string, JsonElement> responseDictionary = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(responseStr);
 
@@ -610,7 +610,7 @@ namespace TorriMex
             Dictionary<string, string> identities = new Dictionary<string, string>();
             String requestStr = "";
             String responseStr = "";
-            requestStr = String.Format("m=SIGNUP&username={0}&newPassword={1}&deviceType={2}&fname={3}&lname={4}&license={5}&domain={6}", emailAddress, password, deviceType, firstName, lastName,licenseVer, domain);
+            requestStr = String.Format("m=SIGNUP&username={0}&newPassword={1}&deviceType={2}&fname={3}&lname={4}&license={5}&domain={6}", Uri.EscapeDataString(emailAddress), Uri.EscapeDataString(password), deviceType, firstName, lastName,licenseVer, domain);
             responseStr = makeRequest(requestStr);
             Dictionary<string, JsonElement> responseDictionary = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(responseStr);
 
@@ -704,11 +704,11 @@ namespace TorriMex
             string requestStr = "";
             if (level == "")
             {
-                requestStr = String.Format("m=LOGMESSAGE&msg={0}&tag={1}", message, tag);
+                requestStr = String.Format("m=LOGMESSAGE&msg={0}&tag={1}", Uri.EscapeDataString(message), tag);
             }
             else 
             {
-                requestStr = String.Format("m=LOGMESSAGE&msg={0}&tag={1}&level={2}", message, tag,level);
+                requestStr = String.Format("m=LOGMESSAGE&msg={0}&tag={1}&level={2}", Uri.EscapeDataString(message), tag,level);
             }
             
             try
@@ -908,7 +908,8 @@ namespace TorriMex
                         throw new AuthenticationException(error);
                     else if (error == "Bad email address, password or activation code")
                         throw new AuthenticationException(error);
-                    else if (!String.IsNullOrEmpty( error ) )
+                    // "No active VPNS" is left to the connection callers, which count it as none.
+                    else if (!String.IsNullOrEmpty( error ) && error != "No active VPNS")
                         throw new Exception(error);
                 }
                 if (responseDictionary.ContainsKey("m"))
@@ -934,8 +935,7 @@ namespace TorriMex
             DeploymentType type = DeploymentType.Unknown;
 
             RegistryKey keyLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            keyLM = keyLM.OpenSubKey("SOFTWARE\\VelriRex\\VelriRex Platform");
-            
+            using (keyLM = keyLM.OpenSubKey("SOFTWARE\\VelriRex\\VelriRex Platform"))
             if (keyLM != null)
             {
                 string warroomVer = (string)keyLM.GetValue("InstallType", "Not Found");

@@ -52,8 +52,8 @@ namespace TorriMex.Tests
         [Fact]
         public void SignInWithAPassword()
         {
-            StartPlatform();
-            var activated = VelriRexCmd.RequestIdentities("alice@example.com", "alice-pass", "windows");
+            StartPlatform(state => state["users"][0]["password"] = "alice&pass+1=#");
+            var activated = VelriRexCmd.RequestIdentities("alice@example.com", "alice&pass+1=#", "windows");
             Assert.Equal(activated.Keys.ToList(), VelriRexCmd.GetIdentities());
         }
 
@@ -198,12 +198,12 @@ namespace TorriMex.Tests
         }
 
         [Fact]
-        public void NoConnectionsIsTheErrorThatStatusScreenMatches()
+        public void NoConnectionsCountAsNone()
         {
             StartPlatform(state => state["connections"] = new JsonArray());
             VelriRexCmd.RequestIdentities("alice@example.com", "alice-pass", "windows");
-            Assert.Equal("No active VPNS", Assert.Throws<Exception>(() => VelriRexCmd.GetNumActiveConnections()).Message);
-            Assert.Equal("No active VPNS", Assert.Throws<Exception>(() => VelriRexCmd.GetVpnDetails()).Message);
+            Assert.Equal(0, VelriRexCmd.GetNumActiveConnections());
+            Assert.Empty(VelriRexCmd.GetVpnDetails());
         }
 
         [Fact]
