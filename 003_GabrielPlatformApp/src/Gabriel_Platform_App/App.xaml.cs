@@ -38,11 +38,10 @@ namespace Gabriel_Platform_App
         private NotifyIcon _notifyIcon;
         private bool _isExit;
         /// <summary>
-        /// Created with initiallyOwned true, so the thread that runs the static initializer may
-        /// already own it; the WaitOne in OnStartup then succeeds for this instance and reports no
-        /// other instance.
+        /// Created without initial ownership, so the WaitOne in OnStartup owns it once and the one
+        /// ReleaseMutex in ExitApplication frees it.
         /// </summary>
-        private static Mutex vx1SystemMutex = new Mutex(true, "{1AE1D291-37FB-448A-A448-9326FE306C73}");
+        private static Mutex vx1SystemMutex = new Mutex(false, "{1AE1D291-37FB-448A-A448-9326FE306C73}");
         private bool _bShownUpdateAvailable = false;
 
         private NamedPipeServerStream namedPipeServerStream;
@@ -65,8 +64,9 @@ namespace Gabriel_Platform_App
                 if (service != null && service.Status == ServiceControllerStatus.Stopped)
                 {
                     service.Start();
-                    // Blocks the UI thread with no timeout until the service reports Running.
-                    service.WaitForStatus(ServiceControllerStatus.Running);
+                    // Blocks the UI thread until the service reports Running, for at most 30
+                    // seconds; a timeout is shown like any other error.
+                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
 
                 }
             }
@@ -112,8 +112,7 @@ namespace Gabriel_Platform_App
         }
 
         /// <summary>
-        /// Full stop-then-start. Both waits have no timeout, so a service that never reaches the
-        /// state hangs the caller.
+        /// Full stop-then-start. Each wait gives up after 30 seconds, and the timeout is logged.
         /// </summary>
         protected void RestartVelriRexWindowsService()
         {
@@ -124,9 +123,9 @@ namespace Gabriel_Platform_App
                 if (service != null)
                 {
                     service.Stop();
-                    service.WaitForStatus(ServiceControllerStatus.Stopped);
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     service.Start();
-                    service.WaitForStatus(ServiceControllerStatus.Running);
+                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     // Clears the cached token and port so they are fetched again from the
                     // restarted service before the web view reloads.
                     VelriRexCmd.SetAuthToken("");
@@ -147,15 +146,22 @@ namespace Gabriel_Platform_App
         {
             try
             {
-                // Matches any process whose name contains the text, not only an exact name, and
-                // kills every match.
+                // Matches the exact name only, and kills every match; one that cannot be killed is
+                // logged and the rest are still closed.
                 System.Diagnostics.Process[] UpdateHelperLocal =
                      System.Array.FindAll(System.Diagnostics.Process.GetProcesses(), delegate (Process local)
-                     { return local.ProcessName.Contains("UpdateHelper"); });
+                     { return local.ProcessName == "UpdateHelper"; });
 
                 foreach (System.Diagnostics.Process local in UpdateHelperLocal)
                 {
-                    local.Kill();
+                    try
+                    {
+                        local.Kill();
+                    }
+                    catch (Exception killException)
+                    {
+                        VelriRexCmd.LogMessage(string.Format("Error in CloseUpdateHelper: {0}", killException.ToString()), "vx1App");
+                    }
                 }
             }
             catch (Exception e)
@@ -519,8 +525,9 @@ namespace Gabriel_Platform_App
                 MainWindow.Topmost = true;  // important
                 MainWindow.Topmost = false; // important
                 MainWindow.Focus();         // important
-            } catch (Exception)
+            } catch (Exception e)
             {
+                VelriRexCmd.LogMessage(string.Format("Error in OpenDashboard: {0}", e.ToString()), "vx1App");
             }
         }
 
@@ -579,7 +586,13 @@ namespace Gabriel_Platform_App
             Process[] wrList = Process.GetProcessesByName("WarRoom");
             foreach (var wr in wrList)
             {
-                wr.Kill();
+                // A War Room that has already exited or cannot be killed does not stop the others
+                // or the exit.
+                try
+                {
+                    wr.Kill();
+                }
+                catch (Exception) { }
             }
         }
 
@@ -662,7 +675,7 @@ namespace Gabriel_Platform_App
 
         /// <summary>
         /// Retries exactly once after a service restart. With currentTry at 1, a second
-        /// ConnectionException is dropped. Other exceptions propagate to the caller.
+        /// ConnectionException is shown to the user. Other exceptions propagate to the caller.
         /// </summary>
         internal void InstallUpdates(int currentTry = 0)
         {
@@ -676,6 +689,7 @@ namespace Gabriel_Platform_App
             {
                 if (currentTry == 1)
                 {
+                    MessageBox.Show(Gabriel_Platform_App.Properties.Resources.ErrorConnectingVelriRexService, Gabriel_Platform_App.Properties.Resources.Str_AppName);
                     return;
                 }
                 try

@@ -205,6 +205,10 @@ namespace Gabriel_Platform_App
             {
                 LogMessage("Caught exception trying to delete value " + valueName + ": " + ex.Message, "ERR");
             }
+            finally
+            {
+                key.Close();
+            }
         }
 
         /// <summary>
