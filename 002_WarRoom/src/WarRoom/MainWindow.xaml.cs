@@ -165,8 +165,8 @@ namespace WarRoom
             string msg = "CoreWebView2_ProcessFailed: " + sb.ToString();
             LogMessage(msg, "ERR");
 
-            // re-initialize, if something caused the render process to fail
-            await ReplaceWebView2();
+            // re-initialize on the runtime that was loaded, if something caused the render process to fail
+            await ReplaceWebView2(webView2RuntimeLoaded);
             if (lastLoadedUri != null)
             {
                 SetSource(lastLoadedUri);
@@ -176,15 +176,15 @@ namespace WarRoom
         /// <summary>
         /// The control is removed from the grid and disposed before the new one is added, so the
         /// grid never holds two controls named webView. The new control has its init handler wired
-        /// in GetReplacementControl.
+        /// in GetReplacementControl. With no folder, the new control uses the OS-installed runtime.
         /// </summary>
-        private async Task ReplaceWebView2()
+        private async Task ReplaceWebView2(string browserExecutableFolder = null)
         {
             Layout.Children.Remove(webView);
             webView.Dispose();
             webView = GetReplacementControl();
             Layout.Children.Add(webView);
-            await InitializeAsync();
+            await InitializeAsync(browserExecutableFolder);
         }
 
         void LogMessage(string message, string level)
@@ -276,6 +276,10 @@ namespace WarRoom
             catch (Exception e)
             {
                 LogMessage("Caught exception trying to delete value " + heading + ": " + e.Message, "ERR");
+            }
+            finally
+            {
+                key.Close();
             }
         }
 
