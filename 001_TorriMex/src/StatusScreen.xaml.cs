@@ -177,16 +177,9 @@ namespace TorriMex
                 }
                 catch (Exception ex)
                 {
-                    // The message text is matched exactly; an empty connection list arrives as an
-                    // exception with this message and is shown as no connections rather than as an
-                    // error.
-                    if (ex.Message == "No active VPNS")
-                    {
-                        txtBlockConnections.Text = "No Secure Connections";
-                        btnViewVpnDetails.IsEnabled = false;
-                        btnViewVpnDetails.Visibility = Visibility.Collapsed;
-                    }
-                    else if (ReportError != null)
+                    // No connections are counted as 0 by GetNumActiveConnections, so what arrives
+                    // here is an error.
+                    if (ReportError != null)
                     {
                         var eventArgs = new ErrorEventArgs();
                         eventArgs.exception = ex;
