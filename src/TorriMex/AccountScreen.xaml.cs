@@ -29,8 +29,7 @@ namespace TorriMex
             set
             {
                 _gabrielAccounts = value;
-                string joined = string.Join(", ", _gabrielAccounts.ToArray());
-                textBlockAccounts.Text = joined;
+                textBlockAccounts.Text = string.Join(", ", _gabrielAccounts.ToArray());
             }
         }
         public string gabrielAccountName
@@ -99,10 +98,9 @@ namespace TorriMex
                 // "abc.x.snet" gives "abc". An identity with no dot passes the whole string.
                 VelriRexCmd.DeleteDevice(identity.Split('.')[0], identity);
                 System.Threading.Thread.Sleep(3000);
-                var acctsList = VelriRexCmd.GetIdentities();
                 // Assigning through the property, not the field, also refreshes the displayed
                 // account list.
-                gabrielAccounts = acctsList;
+                gabrielAccounts = VelriRexCmd.GetIdentities();
             }
             catch (InitiateActivateNameException)
             {

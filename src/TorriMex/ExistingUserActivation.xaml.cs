@@ -71,9 +71,9 @@ namespace TorriMex
                 {
                     if (IdentitiesActivated != null)
                     {
-                        IdentitiesActivatedEventArgs emiArgs = new IdentitiesActivatedEventArgs();
-                        emiArgs.IdentitiesAndResponses = response;
-                        IdentitiesActivated(this, emiArgs);
+                        IdentitiesActivatedEventArgs activatedArgs = new IdentitiesActivatedEventArgs();
+                        activatedArgs.IdentitiesAndResponses = response;
+                        IdentitiesActivated(this, activatedArgs);
                     }
                 }
                 else

@@ -107,9 +107,9 @@ namespace TorriMex
                 Dictionary<string, string> response = VelriRexCmd.Signup(_emailAddress, signupDomain, password, "windows", firstName, lastName, licenseVersion);
                 if (IdentitiesActivated != null)
                 {
-                    IdentitiesActivatedEventArgs emiArgs = new IdentitiesActivatedEventArgs();
-                    emiArgs.IdentitiesAndResponses = response;
-                    IdentitiesActivated(this, emiArgs);
+                    IdentitiesActivatedEventArgs activatedArgs = new IdentitiesActivatedEventArgs();
+                    activatedArgs.IdentitiesAndResponses = response;
+                    IdentitiesActivated(this, activatedArgs);
                 }
             }
             catch (Exception ex)
@@ -129,10 +129,7 @@ namespace TorriMex
             }
         }
 
-        /// <summary>
-        /// The password box is wired to this handler in XAML, despite the name.
-        /// </summary>
-        private void textBoxActivationCode_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void textBoxPassword_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             btnSignUp.IsEnabled = signupEnabled();
         }

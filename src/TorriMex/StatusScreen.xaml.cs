@@ -145,14 +145,13 @@ namespace TorriMex
             try
             {
                 txtBlockAppName.Text = appName;
-                var systemVersion = VelriRexCmd.GetSystemStatus();
+                var systemStatus = VelriRexCmd.GetSystemStatus();
                 // Only the first two space-separated words of the version are shown, e.g. "1.2.3
                 // build 45 x64" becomes "1.2.3 build". A one-word version is shown whole.
-                var versionArr = systemVersion.version.Split(' ');
-                var versionStr = string.Join(" ", versionArr, 0, Math.Min(2, versionArr.Length));
-                txtBlockVersion.Text = versionStr;
+                var versionArr = systemStatus.version.Split(' ');
+                txtBlockVersion.Text = string.Join(" ", versionArr, 0, Math.Min(2, versionArr.Length));
                 // Any status other than exactly "GREEN" counts as offline.
-                if (systemVersion.status == "GREEN")
+                if (systemStatus.status == "GREEN")
                     txtBlockStatus.Text = Properties.Resources.Str_Online;
                 else
                     txtBlockStatus.Text = Properties.Resources.Str_Offline;
@@ -254,9 +253,8 @@ namespace TorriMex
         {
             try
             {
-                var systemVersion = VelriRexCmd.GetSystemStatus();
-                var _ = systemVersion.version;
-                MessageBox.Show(systemVersion.version, appName);
+                var systemStatus = VelriRexCmd.GetSystemStatus();
+                MessageBox.Show(systemStatus.version, appName);
             }
             catch (Exception ex)
             {
@@ -317,7 +315,7 @@ namespace TorriMex
                         // unresponsive for 2 seconds per account; the wait cursor signals this.
                         System.Threading.Thread.Sleep(2000);
                     }
-                    List<string> identities = VelriRexCmd.GetIdentities();
+                    VelriRexCmd.GetIdentities();
                 }
                 catch (Exception ex)
                 {

@@ -35,12 +35,12 @@ namespace TorriMex
             initEmailBackgroundBrush = emailTextBox.Background;
             if(appType == AppType.VELRIREX)
             {
-                this.Instruct1Label.Text = Properties.Resources.Str_YouNeedToSignIn;
+                this.InstructLabel1.Text = Properties.Resources.Str_YouNeedToSignIn;
                 InstructLabel2.Text = Properties.Resources.Str_EnterYourEmail;
             }
             else
             {
-                this.Instruct1Label.Text = Properties.Resources.Str_WarRoom_ReadyToJoinMeeting;
+                this.InstructLabel1.Text = Properties.Resources.Str_WarRoom_ReadyToJoinMeeting;
                 InstructLabel2.Text = Properties.Resources.Str_WarRoom_EnterEmailAddress;
             }
             // Focus is set once loaded, because the control is not yet in a focus scope when the

@@ -288,41 +288,41 @@ namespace TorriMex
             String responseStr = makeRequest(requestStr);
             // Values are deserialized as Object, so each one is a JsonElement. ToString gives the
             // raw text of numbers and booleans and the unquoted text of strings.
-            Dictionary<string, Object> vpnDictionary = JsonSerializer.Deserialize<Dictionary<string, Object>>(responseStr);
+            Dictionary<string, Object> statusDictionary = JsonSerializer.Deserialize<Dictionary<string, Object>>(responseStr);
             try
             {
-                if (vpnDictionary.ContainsKey("status"))
+                if (statusDictionary.ContainsKey("status"))
                 {
-                   sysStatus.status = vpnDictionary["status"].ToString();
+                   sysStatus.status = statusDictionary["status"].ToString();
                 }
                 else 
                 {
                     sysStatus.status = "status info missing";
                 }
 
-                if (vpnDictionary.ContainsKey("registrar"))
+                if (statusDictionary.ContainsKey("registrar"))
                 {
-                    sysStatus.registrar = vpnDictionary["registrar"].ToString();
+                    sysStatus.registrar = statusDictionary["registrar"].ToString();
                 }
                 else
                 {
                     sysStatus.registrar = "unknown";
                 }
 
-                if ( vpnDictionary.ContainsKey("version"))
+                if ( statusDictionary.ContainsKey("version"))
                 {
-                    sysStatus.version = vpnDictionary["version"].ToString();
+                    sysStatus.version = statusDictionary["version"].ToString();
                 }
                 else
                 {
                     sysStatus.version = "version info missing";
                 }
 
-                if ( vpnDictionary.ContainsKey("updatesReady"))
+                if ( statusDictionary.ContainsKey("updatesReady"))
                 {
                     // Any value other than the text "0" means updates are ready. For example, "1"
                     // and "true" both give true.
-                    sysStatus.updatesReady = (vpnDictionary["updatesReady"].ToString() != "0");
+                    sysStatus.updatesReady = (statusDictionary["updatesReady"].ToString() != "0");
                 }
                 else
                 {
@@ -331,9 +331,9 @@ namespace TorriMex
             }
             catch (Exception e)
             {
-                if (vpnDictionary.ContainsKey("error"))
+                if (statusDictionary.ContainsKey("error"))
                 {
-                    string error = vpnDictionary["error"].ToString();
+                    string error = statusDictionary["error"].ToString();
                     throw new Exception(error);
                 }
                 else
@@ -652,7 +652,7 @@ namespace TorriMex
 
                 Dictionary<string, JsonElement> responseDictionary = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(responseStr);
                 if (responseDictionary.ContainsKey("version"))
-                    licInfo.version = (int)responseDictionary["version"].GetInt16();
+                    licInfo.version = responseDictionary["version"].GetInt16();
                 if (responseDictionary.ContainsKey("license"))
                     licInfo.license = responseDictionary["license"].ToString();
             }
@@ -866,7 +866,6 @@ namespace TorriMex
                 request.Referer = "https://localhost";
                 using (WebResponse response = request.GetResponse())
                 {
-                    HttpWebResponse _ = (HttpWebResponse)response;
                     using (Stream stream = response.GetResponseStream())
                     {
                         using (StreamReader reader = new StreamReader(stream))
@@ -938,12 +937,12 @@ namespace TorriMex
             using (keyLM = keyLM.OpenSubKey("SOFTWARE\\VelriRex\\VelriRex Platform"))
             if (keyLM != null)
             {
-                string warroomVer = (string)keyLM.GetValue("InstallType", "Not Found");
-                if (warroomVer == "WARROOM")
+                string installType = (string)keyLM.GetValue("InstallType", "Not Found");
+                if (installType == "WARROOM")
                     type = DeploymentType.WarRoom;
-                else if (warroomVer == "VXONE")
+                else if (installType == "VXONE")
                     type = DeploymentType.VelriRexOne;
-                else if (warroomVer == "MATRIXSRV")
+                else if (installType == "MATRIXSRV")
                     type = DeploymentType.MatrixServer;
                 else
                     type = DeploymentType.VelriRexOne;

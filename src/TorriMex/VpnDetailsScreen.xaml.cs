@@ -41,8 +41,7 @@ namespace TorriMex
 
                 foreach (var detail in details)
                 {
-                    var details_line = new VpnDetails(detail);
-                    stackPanelStatus.Children.Add(details_line);
+                    stackPanelStatus.Children.Add(new VpnDetails(detail));
                 }
             }
             catch (Exception)
