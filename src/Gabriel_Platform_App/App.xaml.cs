@@ -415,7 +415,6 @@ namespace Gabriel_Platform_App
                 .AddText(Gabriel_Platform_App.Properties.Resources.AccessIsBlocked)
                 .AddText(Gabriel_Platform_App.Properties.Resources.AccessBlockedReason)
                 .Show();
-            return;
         }
 
         private void CreateNotifyIcon()
@@ -706,5 +705,5 @@ namespace Gabriel_Platform_App
             }
 
         }
-    };
+    }
 }

@@ -26,7 +26,7 @@ namespace Gabriel_Platform_App
         public static StatusWindow statusWindow { get; protected set; }
 
         private Uri dashboardUri = new Uri("https://app.platform.example/1.12/dashboard");
-        private string browserExecutableFolder_3912 = Environment.ExpandEnvironmentVariables("%ProgramW6432%\\VelriRex\\VelriRex Platform\\WebView2Runtime\\Microsoft.WebView2.FixedVersionRuntime.147.0.3912.72.x64");
+        private string bundledBrowserExecutableFolder = Environment.ExpandEnvironmentVariables("%ProgramW6432%\\VelriRex\\VelriRex Platform\\WebView2Runtime\\Microsoft.WebView2.FixedVersionRuntime.147.0.3912.72.x64");
 
         public MainWindow()
         {
@@ -217,7 +217,7 @@ namespace Gabriel_Platform_App
         /// </summary>
         private string GetBrowserExecutableFolder()
         {
-            string folder = browserExecutableFolder_3912;
+            string folder = bundledBrowserExecutableFolder;
             if (!Directory.Exists(folder))
             {
                 MessageBox.Show(Properties.Resources.MissingWebview2Runtime, Properties.Resources.Str_AppName);
@@ -241,7 +241,7 @@ namespace Gabriel_Platform_App
                     LogMessage("EnsureCoreWebView2Async complete", "EVENT");
                     // Browser accelerator keys are turned off only when the bundled runtime is in
                     // use, not for the OS-installed fallback.
-                    if (browserExecutableFolder == browserExecutableFolder_3912 && webView.CoreWebView2 != null)
+                    if (browserExecutableFolder == bundledBrowserExecutableFolder && webView.CoreWebView2 != null)
                     {
                         webView.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;
                     }
@@ -293,7 +293,7 @@ namespace Gabriel_Platform_App
             }
         }
 
-        public void OpenWebVew2DevTools()
+        public void OpenWebView2DevTools()
         {
             webView.CoreWebView2.OpenDevToolsWindow();
         }
@@ -396,8 +396,7 @@ namespace Gabriel_Platform_App
                 {
                     // Both commands go to dashboardUri, which SetSource may have changed from its
                     // default.
-                    string dashboard = dashboardUri.AbsoluteUri;
-                    webView.CoreWebView2.Navigate(dashboard);
+                    webView.CoreWebView2.Navigate(dashboardUri.AbsoluteUri);
                 }
                 else if (command == "start_warroom")
                 {
@@ -541,8 +540,7 @@ namespace Gabriel_Platform_App
         private void OpenWarRoom()
         {
             string warRoomPath = Environment.GetEnvironmentVariable("ProgramW6432") + "\\VelriRex\\VelriRex Platform\\WarRoom.exe";
-            string arguments = "OpenWarRoom";
-            Process.Start(warRoomPath, arguments);
+            Process.Start(warRoomPath, "OpenWarRoom");
         }
 
         public void ShowError(string errorStr)
@@ -574,9 +572,8 @@ namespace Gabriel_Platform_App
                 }
             }
             UriBuilder builder = new UriBuilder(startPage);
-            string query = "vx1=1";
             // The query vx1=1 is always appended to the start page address.
-            builder.Query = query;
+            builder.Query = "vx1=1";
             return builder.Uri;
         }
 

@@ -32,8 +32,8 @@ namespace WarRoom
         internal System.Timers.Timer ReloadTimer;
         internal Uri ReloadUri;
         internal int NumReloadsElapsed;
-        // current version of the webview2 runtime
-        string browserExecutableFolder_3912 = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%\VelriRex\VelriRex Platform\WebView2Runtime\Microsoft.WebView2.FixedVersionRuntime.147.0.3912.72.x64");
+        // the bundled WebView2 runtime, at its current version
+        string bundledBrowserExecutableFolder = Environment.ExpandEnvironmentVariables(@"%ProgramW6432%\VelriRex\VelriRex Platform\WebView2Runtime\Microsoft.WebView2.FixedVersionRuntime.147.0.3912.72.x64");
 
         public MainWindow()
         {
@@ -261,21 +261,21 @@ namespace WarRoom
             // workaround for a possible WebView2 bug:
             // WebView2 runtime may try to load an missing resource ({browserExecutableFolder}/msedgewebview2.exe) if it existsIn reg key
             // `HKCU\Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers`
-            string heading = browserExecutableFolder + "\\msedgewebview2.exe";
-            string key_path = @"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers";
+            string valueName = browserExecutableFolder + "\\msedgewebview2.exe";
+            string keyPath = @"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers";
             // A null key means the Layers key does not exist, so there is nothing to delete.
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(key_path, true);
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(keyPath, true);
             if (key == null) return;
             try
             {
                 // The second argument throws when the value is absent; that case lands in the
                 // catch and is logged as an error.
-                key.DeleteValue(heading, true);
-                LogMessage("Deleted value " + heading + " in key " + key_path, "EVENT");
+                key.DeleteValue(valueName, true);
+                LogMessage("Deleted value " + valueName + " in key " + keyPath, "EVENT");
             }
             catch (Exception e)
             {
-                LogMessage("Caught exception trying to delete value " + heading + ": " + e.Message, "ERR");
+                LogMessage("Caught exception trying to delete value " + valueName + ": " + e.Message, "ERR");
             }
             finally
             {
@@ -295,7 +295,7 @@ namespace WarRoom
 
         private void StatusWindow_OpenWebView2DevTools(object sender, EventArgs e)
         {
-            OpenWebVew2DevTools();
+            OpenWebView2DevTools();
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
@@ -370,7 +370,7 @@ namespace WarRoom
         /// </summary>
         public string GetBrowserExecutableFolder()
         {
-            string result = browserExecutableFolder_3912;
+            string result = bundledBrowserExecutableFolder;
             if (!System.IO.Directory.Exists(result))
             {
                 MessageBox.Show(Properties.Resources.MissingWebview2Runtime, Properties.Resources.Str_AppName);
@@ -386,15 +386,15 @@ namespace WarRoom
             {
                 // This folder becomes the WebView2 user data folder, so cookies and cache stay
                 // across runs until the temp directory is cleared.
-                string sanadboxFolder = Path.Combine(Path.GetTempPath(), "ExampleCorp_War_Room");
-                if (!Directory.Exists(sanadboxFolder))
+                string userDataFolder = Path.Combine(Path.GetTempPath(), "ExampleCorp_War_Room");
+                if (!Directory.Exists(userDataFolder))
                 {
-                    Directory.CreateDirectory(sanadboxFolder);
+                    Directory.CreateDirectory(userDataFolder);
                 }
                 // Recorded so an initialization failure can report which runtime was tried.
                 webView2RuntimeLoaded = browserExecutableFolder;
                 LogMessage($"using {(browserExecutableFolder == null ? "OS-installed" : $"examplecorp installed {browserExecutableFolder}")} webview2 runtime", "EVENT");
-                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(browserExecutableFolder, sanadboxFolder);
+                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(browserExecutableFolder, userDataFolder);
                 if (webView != null)
                 {
                     await webView.EnsureCoreWebView2Async(env);
@@ -404,7 +404,7 @@ namespace WarRoom
                     webView.CoreWebView2.Settings.IsBuiltInErrorPageEnabled = false;
                     // Accelerator keys are turned off only for the bundled runtime; the OS runtime
                     // keeps its defaults.
-                    if (browserExecutableFolder != null && browserExecutableFolder == browserExecutableFolder_3912)
+                    if (browserExecutableFolder != null && browserExecutableFolder == bundledBrowserExecutableFolder)
                     {
                         // The integrated FixedVersionRuntime we ship will lock up if it intercepts
                         //  the keystroke return.
@@ -430,7 +430,7 @@ namespace WarRoom
 
         
 
-        public void OpenWebVew2DevTools()
+        public void OpenWebView2DevTools()
         {
             webView.CoreWebView2.OpenDevToolsWindow();
         }
@@ -538,12 +538,12 @@ namespace WarRoom
                             Application.Current.Shutdown();
                             break;
                         default:
-                            throw new NotImplementedException("Unexpected deployment type"); ;
+                            throw new NotImplementedException("Unexpected deployment type");
                     }
                 }
                 else if (webMsg == "log_message")
                 {
-                    string message = (string)jsonDictionary["msg"].ToString();
+                    string message = jsonDictionary["msg"].ToString();
                     try
                     {
                         VelriRexCmd.LogMessage(message, "gui", "EVENT");
@@ -650,8 +650,7 @@ namespace WarRoom
             {
                 if (webView != null)
                 {
-                    var d = System.Windows.Application.Current.Dispatcher;
-                    d.Invoke(() =>
+                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
                         NumReloadsElapsed +=1;
                         // Elapses 1 to 3 reload the page. The 4th gives up, about 5 + 20 + 20 + 20
